@@ -119,12 +119,12 @@ namespace Alvorio.ICPSDK
             switch (method)
             {
                 case RequestMethod.Get:
-                    paramString = Utility.BuildQueryString(parameters); ;
+                    paramString = Utils.BuildQueryString(parameters); ;
                     break;
                 case RequestMethod.Post:
                     if (!isBinaryData)
                     {
-                        paramString = Utility.BuildQueryString(parameters); ;
+                        paramString = Utils.BuildQueryString(parameters); ;
                     }
                     break;
             }
@@ -155,13 +155,13 @@ namespace Alvorio.ICPSDK
                     webRequest.Method = "POST";
                     if (isBinaryData)
                     {
-                        var boundary = Utility.GetBoundary();
+                        var boundary = Utils.GetBoundary();
                         webRequest.ContentType = string.Format("multipart/form-data; boundary={0}", boundary);
                         webRequest.AllowWriteStreamBuffering = true;
 
                         using (var requestStream = webRequest.GetRequestStream())
                         {
-                            var formData = Utility.BuildPostData(boundary, parameters);
+                            var formData = Utils.BuildPostData(boundary, parameters);
                             requestStream.Write(formData, 0, formData.Length);
                             requestStream.Close();
                         }
@@ -173,7 +173,7 @@ namespace Alvorio.ICPSDK
                         webRequest.ContentType = "application/x-www-form-urlencoded";
                         using (var sw = new StreamWriter(webRequest.GetRequestStream()))
                         {
-                            sw.Write(Utility.BuildQueryString(parameters));
+                            sw.Write(Utils.BuildQueryString(parameters));
                             sw.Close();
                         }
 

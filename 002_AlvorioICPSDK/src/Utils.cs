@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 using System.Web;
@@ -47,6 +49,53 @@ namespace Alvorio.ICPSDK
 
 
             return encryped;
+        }
+
+        /// <summary>
+        /// 生成查询字符串：按 WeiboParameterComparer 排序，值经 URL 编码，以 &amp; 连接
+        /// </summary>
+        internal static string BuildQueryString(params APIParameter[] parameters)
+        {
+            List<APIParameter> pairs = new List<APIParameter>(parameters);
+            pairs.Sort(new WeiboParameterComparer());
+            List<string> items = new List<string>();
+            foreach (APIParameter p in pairs)
+            {
+                items.Add(p.Name + "=" + HttpUtility.UrlEncode(Convert.ToString(p.Value)));
+            }
+            return string.Join("&", items.ToArray());
+        }
+
+        /// <summary>
+        /// multipart/form-data 的分隔符
+        /// </summary>
+        internal static string GetBoundary()
+        {
+            return "----" + DateTime.Now.Ticks.ToString("x");
+        }
+
+        /// <summary>
+        /// 生成 multipart/form-data 请求体：文本参数为表单字段，二进制参数为文件
+        /// </summary>
+        internal static byte[] BuildPostData(string boundary, params APIParameter[] parameters)
+        {
+            MemoryStream ms = new MemoryStream();
+            foreach (APIParameter p in parameters)
+            {
+                string head = "--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + p.Name + "\"";
+                head += p.IsBinaryData ? "; filename=\"" + p.Name + "\"\r\nContent-Type: application/octet-stream\r\n\r\n" : "\r\n\r\n";
+                byte[] data = p.IsBinaryData ? (byte[])p.Value : Encoding.UTF8.GetBytes(Convert.ToString(p.Value));
+                WriteBytes(ms, Encoding.UTF8.GetBytes(head));
+                WriteBytes(ms, data);
+                WriteBytes(ms, Encoding.UTF8.GetBytes("\r\n"));
+            }
+            WriteBytes(ms, Encoding.UTF8.GetBytes("--" + boundary + "--\r\n"));
+            return ms.ToArray();
+        }
+
+        private static void WriteBytes(Stream stream, byte[] data)
+        {
+            stream.Write(data, 0, data.Length);
         }
 
     }
