@@ -637,7 +637,7 @@ namespace FlexAliyun.Utils
                 web.KeepAlive = false;
                 web.Method = "GET";
                 web.Proxy = null;
-                web.Headers.Add("");
+                web.Headers.Add("Cookie", this.CookieInfo);
                 res = web.GetResponse() as HttpWebResponse;
                 receiveStream = res.GetResponseStream();
                 get_httpResult(receiveStream);
