@@ -285,6 +285,7 @@ namespace JxptDown
                     }
                     if (!result)
                     {
+                        Directory.CreateDirectory(unZipDir);
                         InfoLog.Write("开始解压", true);
                         long lenNum = fs.Length;
                         string unZipRoot = Path.GetFullPath(unZipDir);
