@@ -90,7 +90,7 @@ namespace Alvorio.ICPSDK
 
         public AccessToken ImplictAuthorizeParseAccessToken(string callbackReturnUrl)
         {
-            string[] callbackParams = callbackReturnUrl.Split(new char[] { '&' });
+            string[] callbackParams = callbackReturnUrl.Substring(callbackReturnUrl.IndexOf('#') + 1).Split(new char[] { '&' });
             string access_token = null;
             string expires_in = null;
             string scope = null;

@@ -73,8 +73,8 @@ namespace Security.Tests
             string url = oauth.ImplictAuthorizeUrl(server.Url + "/OAuth/Authorize", "app", Callback, "all");
             Assert.Equal(server.Url + "/OAuth/Authorize?response_type=token&client_id=app&redirect_uri=" + HttpUtility.UrlEncode(Callback)
                 + "&scope=all&display=desktop&state=success", url);
-            string fragment = new Uri(Redirect(url)).Fragment.TrimStart('#');
-            AccessToken token = oauth.ImplictAuthorizeParseAccessToken(fragment);
+            // WinFormOAuth 把浏览器到达的整个回调地址交给解析
+            AccessToken token = oauth.ImplictAuthorizeParseAccessToken(Redirect(url));
             Assert.False(string.IsNullOrEmpty(token.access_token));
             Assert.Equal("3600", token.expires_in);
             Assert.False(string.IsNullOrEmpty(token.refresh_token));
