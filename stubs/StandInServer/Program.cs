@@ -40,11 +40,11 @@ async Task<Dictionary<string, string>> Parameters(HttpRequest request)
     return values;
 }
 
-string Tokens(string scope)
+Dictionary<string, string> Tokens(string scope)
 {
     string refresh = NewId();
     refreshTokens[refresh] = scope ?? "";
-    return "access_token=" + NewId() + "&expires_in=3600&refresh_token=" + refresh + "&scope=" + Uri.EscapeDataString(scope ?? "");
+    return new Dictionary<string, string> { ["access_token"] = NewId(), ["expires_in"] = "3600", ["refresh_token"] = refresh, ["scope"] = scope ?? "" };
 }
 
 // 所有经 bucket 主机（Host: <bucket>.localhost:PORT）的请求
@@ -139,7 +139,8 @@ app.MapGet("/OAuth/Authorize", (HttpRequest request) =>
     if (string.IsNullOrEmpty(clientId) || string.IsNullOrEmpty(redirect))
         return Results.Json(new Dictionary<string, string> { ["error"] = "invalid_request" }, statusCode: 400);
     if (request.Query["response_type"] == "token")
-        return Results.Redirect(redirect + "#" + Tokens(request.Query["scope"]) + "&state=" + Uri.EscapeDataString(state ?? ""));
+        return Results.Redirect(redirect + "#" + string.Join("&", Tokens(request.Query["scope"]).Select(t => t.Key + "=" + Uri.EscapeDataString(t.Value)))
+            + "&state=" + Uri.EscapeDataString(state ?? ""));
     string code = NewId();
     codes[code] = request.Query["scope"].ToString();
     return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(state ?? ""));
@@ -154,7 +155,7 @@ app.MapPost("/OAuth/Token", async (HttpRequest request) =>
         || grant == "refresh_token" && p.TryGetValue("refresh_token", out var refresh) && refreshTokens.TryGetValue(refresh, out scope);
     if (!valid)
         return Results.Json(new Dictionary<string, string> { ["error"] = "invalid_grant" }, statusCode: 400);
-    return Results.Json(Tokens(scope).Split('&').Select(kv => kv.Split('=')).ToDictionary(kv => kv[0], kv => Uri.UnescapeDataString(kv[1])));
+    return Results.Json(Tokens(scope));
 });
 
 // 附件服务：空请求体返回已存字节数，否则追加到该 FileGuid 的文件

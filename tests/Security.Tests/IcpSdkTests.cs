@@ -43,8 +43,9 @@ namespace Security.Tests
         {
             string location = Redirect(oauth.AuthorizeCodeAuthorizeUrl(server.Url + "/OAuth/Authorize", "app", Callback, "all", "default", "s1"));
             Assert.StartsWith(Callback + "?", location);
-            Assert.Equal("s1", HttpUtility.ParseQueryString(new Uri(location).Query)["state"]);
-            return HttpUtility.ParseQueryString(new Uri(location).Query)["code"];
+            var query = HttpUtility.ParseQueryString(new Uri(location).Query);
+            Assert.Equal("s1", query["state"]);
+            return query["code"];
         }
 
         [Fact]
