@@ -26,7 +26,7 @@ namespace IcpExample
 
             AccessToken token = (AccessToken)oauth.AuthorizeCodeAccessToken(server + "/OAuth/Token", code, "example", "example-secret", callback);
             Console.WriteLine("access_token:  " + token.access_token);
-            AccessToken refreshed = (AccessToken)oauth.RefreshTokenCredentials(server + "/OAuth/Token", "example", "all", token.refresh_token);
+            AccessToken refreshed = (AccessToken)oauth.RefreshTokenCredentials(server + "/OAuth/Token", "example", "example-secret", "all", token.refresh_token);
             Console.WriteLine("refreshed:     " + refreshed.access_token);
         }
     }

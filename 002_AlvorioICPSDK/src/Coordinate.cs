@@ -13,7 +13,7 @@ namespace Alvorio.ICPSDK
 
         public override string ToString()
         {
-            return string.Format("{0:#.####},{1:#.####}", Latitude, Longtitude);
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:#.####},{1:#.####}", Latitude, Longtitude);
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
+using System.Web;
 using System.Windows.Forms;
 
 namespace Alvorio.ICPSDK
@@ -18,7 +19,7 @@ namespace Alvorio.ICPSDK
                 reqUrl = url + "?";
                 foreach (KeyValuePair<string, string> item in queryParams)
                 {
-                    reqUrl = reqUrl + item.Key + "=" + item.Value;
+                    reqUrl = reqUrl + item.Key + "=" + HttpUtility.UrlEncode(item.Value);
                     reqUrl += "&";
                 }
                 reqUrl = reqUrl.TrimEnd('&');
@@ -34,18 +35,25 @@ namespace Alvorio.ICPSDK
 
             try
             {
-                WebResponse wrsp = webRequest.GetResponse();
-                Stream objStream = wrsp.GetResponseStream();
-                StreamReader objReader = new StreamReader(objStream);
-                return objReader.ReadToEnd();
+                using (WebResponse wrsp = webRequest.GetResponse())
+                {
+                    Stream objStream = wrsp.GetResponseStream();
+                    StreamReader objReader = new StreamReader(objStream);
+                    return objReader.ReadToEnd();
+                }
             }
             catch (WebException exc)
             {
-                WebResponse wrsp = exc.Response;
-                Stream objStream = wrsp.GetResponseStream();
-                StreamReader objReader = new StreamReader(objStream);
-                string errorMsg = objReader.ReadToEnd();
-                return errorMsg;
+                // 没有服务器回应（超时、连接失败等）时抛出原来的网络错误
+                if (exc.Response == null)
+                    throw;
+                using (WebResponse wrsp = exc.Response)
+                {
+                    Stream objStream = wrsp.GetResponseStream();
+                    StreamReader objReader = new StreamReader(objStream);
+                    string errorMsg = objReader.ReadToEnd();
+                    return errorMsg;
+                }
             }
         }
 
@@ -59,7 +67,7 @@ namespace Alvorio.ICPSDK
             {
                 foreach (KeyValuePair<string, string> item in queryParams)
                 {
-                    postData = postData + item.Key + "=" + item.Value;
+                    postData = postData + item.Key + "=" + HttpUtility.UrlEncode(item.Value);
                     postData += "&";
                 }
                 postData = postData.TrimEnd('&');
@@ -80,20 +88,25 @@ namespace Alvorio.ICPSDK
                 // Close the Stream object. 
                 dataStream.Close();
                 // Get the response. 
-                WebResponse response = request.GetResponse();
-
-
-                Stream objStream = response.GetResponseStream();
-                StreamReader objReader = new StreamReader(objStream);
-                return objReader.ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                {
+                    Stream objStream = response.GetResponseStream();
+                    StreamReader objReader = new StreamReader(objStream);
+                    return objReader.ReadToEnd();
+                }
             }
             catch (WebException exc)
             {
-                WebResponse wrsp = exc.Response;
-                Stream objStream = wrsp.GetResponseStream();
-                StreamReader objReader = new StreamReader(objStream);
-                string errorMsg = objReader.ReadToEnd();
-                return errorMsg;
+                // 没有服务器回应（超时、连接失败等）时抛出原来的网络错误
+                if (exc.Response == null)
+                    throw;
+                using (WebResponse wrsp = exc.Response)
+                {
+                    Stream objStream = wrsp.GetResponseStream();
+                    StreamReader objReader = new StreamReader(objStream);
+                    string errorMsg = objReader.ReadToEnd();
+                    return errorMsg;
+                }
             }
 
         }

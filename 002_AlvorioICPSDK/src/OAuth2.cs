@@ -12,14 +12,15 @@ namespace Alvorio.ICPSDK
         /// </summary>
         /// <param name="accessTokenUrl"></param>
         /// <param name="apiKey"></param>
+        /// <param name="secret"></param>
         /// <param name="scope"></param>
         /// <param name="refresh_token"></param>
         /// <returns></returns>
-        public ReturnVal RefreshTokenCredentials(string accessTokenUrl, string apiKey, string scope, string refresh_token)
+        public ReturnVal RefreshTokenCredentials(string accessTokenUrl, string apiKey, string secret, string scope, string refresh_token)
         {
             List<APIParameter> parameters = new List<APIParameter>() { 
                 new APIParameter(){Name="client_id",Value=apiKey},
-                new APIParameter(){Name="client_secret",Value="YOUR_CLIENT_SECRET"},
+                new APIParameter(){Name="client_secret",Value=secret},
                 new APIParameter(){Name="scope",Value=scope},
                 new APIParameter(){Name="refresh_token",Value=refresh_token},
                 new APIParameter(){Name="grant_type",Value="refresh_token"}
@@ -60,9 +61,9 @@ namespace Alvorio.ICPSDK
             result += "response_type=code&";
             result = result + "client_id=" + apiKey + "&";
             result = result + "redirect_uri=" + HttpUtility.UrlEncode(callbackUrl) + "&";
-            result = result + "scope=" + scope + "&";
+            result = result + "scope=" + HttpUtility.UrlEncode(scope) + "&";
             result = result + "display=" + display + "&";
-            result = result + "state=" + state;
+            result = result + "state=" + HttpUtility.UrlEncode(state);
             return result;
         }
 
@@ -82,7 +83,7 @@ namespace Alvorio.ICPSDK
             result += "response_type=token&";
             result = result + "client_id=" + apiKey + "&";
             result = result + "redirect_uri=" + HttpUtility.UrlEncode(callbackUrl) + "&";
-            result = result + "scope=" + scope + "&";
+            result = result + "scope=" + HttpUtility.UrlEncode(scope) + "&";
             result += "display=desktop&";
             result += "state=success";
             return result;

@@ -19,10 +19,10 @@ namespace Alvorio.ICPSDK
                 return;
             }
             String serverSign = Utils.HMAC_SHA256(arr[1],secret);
-            if (encodedSign.Equals(serverSign)) {
+            if (arr[0].Replace('+', '-').Replace('/', '_').TrimEnd('=').Equals(serverSign)) {
                 if (jsonObject.ContainsKey("oauth_token")) {
                     oauth_token = Convert.ToString(jsonObject["oauth_token"]);
-                    user_id = Convert.ToInt32(jsonObject["user_id"]);
+                    user_id = Convert.ToInt64(jsonObject["user_id"]);
                 }
             }else{
                 System.Console.WriteLine("received:" + encodedSign);

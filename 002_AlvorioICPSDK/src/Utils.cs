@@ -28,7 +28,7 @@ namespace Alvorio.ICPSDK
                 }
             }
             byte[] enBytes = Convert.FromBase64String(encode);
-            string decode = Encoding.Default.GetString(enBytes);
+            string decode = Encoding.UTF8.GetString(enBytes);
             return decode;
         }
 
@@ -37,7 +37,7 @@ namespace Alvorio.ICPSDK
         /// </summary>
         /// <param name="tocode">待签名数据</param>
         /// <param name="key">密钥</param>
-        /// <returns>签名串</returns>
+        /// <returns>签名串（URL 安全的 Base64，不带末尾的 =）</returns>
         public static string HMAC_SHA256(string tocode, string key)
         {
             HMACSHA256 mac = new HMACSHA256();
@@ -45,7 +45,7 @@ namespace Alvorio.ICPSDK
 
             byte[] sig = mac.ComputeHash(Encoding.ASCII.GetBytes(tocode));
 
-            string encryped = System.Text.Encoding.Default.GetString(sig);
+            string encryped = Util.Base64URLSafe.Encode(sig).TrimEnd('=');
 
 
             return encryped;

@@ -76,8 +76,9 @@ namespace Alvorio.ICPSDK
             // with a slash.
             string url = new OAuth2().ImplictAuthorizeUrl(this.AuthorizeServer + "/OAuth/Authorize", this.AppKey , this.CallBackUrl, this.Scope);
             this.WebBrowserControl.Url = new Uri(url);
-            // Each call adds another handler, so calling this twice raises GetTokenCallBack twice
-            // for every matching page.
+            // The handler is removed before it is added, so calling this again (to log in again) still
+            // raises GetTokenCallBack once for every matching page.
+            this.WebBrowserControl.DocumentCompleted -= new WebBrowserDocumentCompletedEventHandler(WebBrowserControl_DocumentCompleted);
             this.WebBrowserControl.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(WebBrowserControl_DocumentCompleted);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -63,7 +64,7 @@ namespace Security.Tests
         public void RefreshesAToken()
         {
             var first = (AccessToken)oauth.AuthorizeCodeAccessToken(TokenUrl, NewCode(), "app", "secret", Callback);
-            var second = (AccessToken)oauth.RefreshTokenCredentials(TokenUrl, "app", "all", first.refresh_token);
+            var second = (AccessToken)oauth.RefreshTokenCredentials(TokenUrl, "app", "secret", "all", first.refresh_token);
             Assert.False(string.IsNullOrEmpty(second.access_token));
             Assert.NotEqual(first.access_token, second.access_token);
         }
@@ -105,13 +106,18 @@ namespace Security.Tests
         public void SignedRequestGivesTokenOnlyWhenTheSignatureMatches()
         {
             string payload = Base64URLSafe.Encode(new JavaScriptSerializer().Serialize(
-                new Dictionary<string, object> { { "algorithm", "HMAC-SHA256" }, { "oauth_token", "tok-1" }, { "user_id", 42 } }));
+                new Dictionary<string, object> { { "algorithm", "HMAC-SHA256" }, { "oauth_token", "tok-1" }, { "user_id", 5000000000 } }));
             var signed = new Request(Sign(payload, "app-secret") + "." + payload, "app-secret");
             Assert.Equal("tok-1", signed.getToken());
-            Assert.Equal(42, signed.getUID());
+            Assert.Equal(5000000000, signed.getUID());
             var forged = new Request(Sign(payload, "other-secret") + "." + payload, "app-secret");
             Assert.Null(forged.getToken());
             Assert.Equal(0, forged.getUID());
+            // 改动一个字节的签名也被拒绝：改的是单独转成文本时成为替换字符的字节，只比较文本就分不出来
+            byte[] sign = new HMACSHA256(Encoding.ASCII.GetBytes("app-secret")).ComputeHash(Encoding.ASCII.GetBytes(payload));
+            int k = Enumerable.Range(1, sign.Length - 1).First(i => sign[i] >= 0x80 && sign[i] < 0xC0 && sign[i - 1] < 0x80);
+            sign[k] ^= 1;
+            Assert.Null(new Request(Base64URLSafe.Encode(sign) + "." + payload, "app-secret").getToken());
         }
 
         [Fact]
@@ -122,6 +128,21 @@ namespace Security.Tests
             Assert.Contains("\"access_token\"", token);
             string error = http.Get(server.Url + "/OAuth/Authorize", new Dictionary<string, string> { { "response_type", "code" } });
             Assert.Contains("invalid_request", error);
+            // 参数值经 URL 编码；每次的连接都释放，连续请求多于连接数上限（FlexAliyun 设为 50）也不卡住
+            Directory.CreateDirectory(Path.GetDirectoryName(server.Object("a&b.txt")));
+            File.WriteAllText(server.Object("a&b.txt"), "hello");
+            var authorize = new Dictionary<string, string> { { "response_type", "code" }, { "client_id", "app" }, { "redirect_uri", "http://dsyun.localhost:" + server.Port + "/a&b.txt" } };
+            string signUrl = server.Url + "/evredor_yy/ypt/uploadres/batchGetSignature";
+            var policy = new Dictionary<string, string> { { "policy_pre", "PUT\n\n" }, { "policy_next", "\n/dsyun/a&b+c.txt" } };
+            string signed = http.Request("app", signUrl, RequestMethod.Post, policy.Select(p => new APIParameter { Name = p.Key, Value = p.Value }).ToArray());
+            for (int i = 0; i < 60; i++)
+            {
+                Assert.Equal("hello", http.Get(server.Url + "/OAuth/Authorize", authorize));
+                Assert.Equal(signed, http.Post(signUrl, policy));
+            }
+            // 没有服务器回应时是网络错误本身
+            Assert.Throws<WebException>(() => http.Get("http://localhost:1/", authorize));
+            Assert.Throws<WebException>(() => http.Post("http://localhost:1/", policy));
             string multipart = http.Request("app", TokenUrl, RequestMethod.Post,
                 new APIParameter { Name = "grant_type", Value = "authorization_code" },
                 new APIParameter { Name = "code", Value = NewCode() },

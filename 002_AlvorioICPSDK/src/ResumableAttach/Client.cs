@@ -58,8 +58,8 @@ namespace Alvorio.ICPSDK.ResumableAttach
                 request.Method = "POST";
                 request.ContentType = contentType;
                 request.ContentLength = length;
-                System.IO.Stream requestStream = request.GetRequestStream();
-                requestStream.Write(body, 0, body.Length);
+                using (System.IO.Stream requestStream = request.GetRequestStream())
+                    requestStream.Write(body, 0, body.Length);
                 using (var response = request.GetResponse() as HttpWebResponse)
                 {
                     return HandleResult(response);
