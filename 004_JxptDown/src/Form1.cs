@@ -32,7 +32,7 @@ namespace JxptDown
         {
             InitializeComponent();
             inputList = new List<InputItem>();
-            uc = new UdpClient(9066);
+            uc = new UdpClient(new IPEndPoint(IPAddress.Loopback, 9066));
             Thread threadListen = new Thread(new ThreadStart(listen));
             threadListen.Start();
         }
@@ -781,7 +781,10 @@ namespace JxptDown
                             }
                             //获取文件大小失败
                             if (!FileSuccess)
+                            {
+                                inputList[i].eventWait.Set();
                                 continue;
+                            }
                             if (stflag)
                             {
                                 if (stream.Length == inputList[i].fileList[j].filesize)
@@ -851,9 +854,9 @@ namespace JxptDown
                         if (inputList[info.index].state != ItemState.Restart)
                         {
                             inputList[info.index].eventWait.Set();
-                            if (inputList[info.index].fileList[info.index].HBStream != null)
+                            if (info.HBStream != null)
                             {
-                                inputList[info.index].fileList[info.index].HBStream.Close();
+                                info.HBStream.Close();
                             }
                             return;
                         }
@@ -894,13 +897,14 @@ namespace JxptDown
                 byte[] buffer = new byte[512];
                 for (int m = 0; m < inputList[info.index].thread; m++)
                 {
-                    FileStream file = new FileStream(inputList[info.index].filenamew[m], FileMode.Open);
-                    int len = 0;
-                    while ((len = file.Read(buffer, 0, buffer.Length)) > 0)
+                    using (FileStream file = new FileStream(inputList[info.index].filenamew[m], FileMode.Open))
                     {
-                        info.HBStream.Write(buffer, 0, len);
+                        int len = 0;
+                        while ((len = file.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            info.HBStream.Write(buffer, 0, len);
+                        }
                     }
-                    file.Close();
                     File.Delete(inputList[info.index].filenamew[m]);
                 }
                 info.HBStream.Close();

@@ -126,6 +126,12 @@ namespace Security.Tests
                 Assert.True(program.WaitFor("106", 2), program.Output);
                 Send("download|p1|i1|tok|" + folder + "\\dl|" + folder + "\\missing.xml|G4|restart");
                 Assert.True(program.WaitFor("G4 102"), program.Output);
+                // 目标打不开（同名文件夹已存在）的文件被跳过，其后的文件照常下载
+                byte[] tiny = Put("d4/t.txt", 5);
+                Directory.CreateDirectory(Saved("y", "taken.txt"));
+                Send(Download("G5", new[] { "d4/t.txt", "y/taken.txt" }, new[] { "d4/t.txt", "y/t.txt" }));
+                Assert.True(program.WaitFor("G5 400"), program.Output);
+                Assert.Equal(tiny, File.ReadAllBytes(Saved("y", "t.txt")));
             }
         }
     }
