@@ -188,6 +188,8 @@ namespace FlexAliyun.Utils
             catch (Exception ex)
             {
                 InfoLog.Write("上传文件到阿里云出错: " + ex.Message);
+                errMsg = ex.Message;
+                return false;
             }
             finally
             {
@@ -287,6 +289,7 @@ namespace FlexAliyun.Utils
                     }
                     else
                     {
+                        rootuploading.RemoveChild(targetNode);
                         uploadID = get_uploadID(targetObject, ref localErr);
                         partIDsaved = "0";
                         XmlElement fileRecord = xmluploading.CreateElement("file");
@@ -370,14 +373,14 @@ namespace FlexAliyun.Utils
                 fsTmp.Close();
                 localErr = "";
                 completeUpload(targetObject, uploadID, length, strTmp, ref localErr);
-                System.IO.File.Delete(Path.GetTempPath() + "\\" + uploadID + ".xml");
-                targetNode.ParentNode.RemoveChild(targetNode);
-                xmluploading.Save(Path.GetTempPath() + "\\DSuploading.xml");
                 if (localErr != "")
                 {
                     errMsg = localErr;
                     return false;
                 }
+                System.IO.File.Delete(Path.GetTempPath() + "\\" + uploadID + ".xml");
+                targetNode.ParentNode.RemoveChild(targetNode);
+                xmluploading.Save(Path.GetTempPath() + "\\DSuploading.xml");
                 return true;
             }
             catch (Exception ex)
@@ -420,6 +423,11 @@ namespace FlexAliyun.Utils
             catch (WebException ex)
             {
                 WebResponse errResp = ex.Response;
+                if (errResp == null)
+                {
+                    errMsg = ex.Message;
+                    return "";
+                }
                 Stream errStream = errResp.GetResponseStream();
                 String strError = get_httpResult(errStream);
                 errMsg = strError;
@@ -557,6 +565,11 @@ namespace FlexAliyun.Utils
             catch (WebException ex)
             {
                 WebResponse errResp = ex.Response;
+                if (errResp == null)
+                {
+                    errMsg = ex.Message;
+                    return null;
+                }
                 Stream errStream = errResp.GetResponseStream();
                 String strError = get_httpResult(errStream);
                 errMsg = strError;

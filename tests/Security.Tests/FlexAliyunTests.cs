@@ -72,6 +72,10 @@ namespace Security.Tests
             string given = NewKey();
             Assert.True(Upload(sdk, file, given, "pre-signature"));
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(server.Object(given)));
+            // 设置请求时出错（签名时间不是日期）：返回失败并给出原因，不再去取回应
+            string err = "";
+            Assert.False(sdk.uploadFile(file, NewKey(), ref err, "pre-signature", "not a date"));
+            Assert.NotEqual("", err);
         }
 
         [Fact]
@@ -84,24 +88,39 @@ namespace Security.Tests
             Assert.DoesNotContain(key, File.ReadAllText(Path.Combine(Path.GetTempPath(), "DSuploading.xml")));
         }
 
-        [Fact]
-        public void ResumesALargeUploadFromItsRecord()
+        /// <summary>记录 file 到 key 的分片上传，第一块已“上传”过（用全是 7 的另一文件的内容），续传时不应再传</summary>
+        void RecordFirstPart(DsAliyunSDK sdk, string file, string key)
         {
-            var sdk = Ready();
-            string file = NewFile(12 * MB), key = NewKey(), err = "", etag = "";
-            sdk.allsize = 12 * MB;
+            string err = "", etag = "";
             string uploadId = sdk.get_uploadID(key, ref err);
-            // 第一块已“上传”过（用另一文件的内容），续传时不应再传
             Assert.True(sdk.uploadPart(NewFile(5 * MB, 7), key, uploadId, 0, 0, 5 * MB - 1, ref etag, ref err));
             File.WriteAllText(Path.Combine(Path.GetTempPath(), "DSuploading.xml"), "<DSyun><file targetObject=\"" + key + "\" localFile=\"" + file
                 + "\" fileMD5=\"" + MD5Util.GetMD5(file, 1) + "\" uploadID=\"" + uploadId + "\" partID=\"1\" xmlguid=\"g\"/></DSyun>");
             File.WriteAllText(Path.Combine(Path.GetTempPath(), uploadId + ".xml"),
                 "<CompleteMultipartUpload><Part><PartNumber>1</PartNumber><ETag>" + etag + "</ETag></Part></CompleteMultipartUpload>");
+        }
+
+        [Fact]
+        public void ResumesALargeUploadFromItsRecord()
+        {
+            var sdk = Ready();
+            string file = NewFile(12 * MB), key = NewKey(), err = "";
+            sdk.allsize = 12 * MB;
+            RecordFirstPart(sdk, file, key);
             Assert.True(sdk.uploadLargeFile(file, key, 5, ref err));
             byte[] expected = File.ReadAllBytes(file);
             for (int i = 0; i < 5 * MB; i++)
                 expected[i] = 7;
             Assert.Equal(expected, File.ReadAllBytes(server.Object(key)));
+            // 只剩合并时签名服务出错：上传失败但记录留着，再传时只需合并
+            string single = NewFile(5 * MB), singleKey = NewKey();
+            RecordFirstPart(sdk, single, singleKey);
+            string signatureUrl = sdk.SignatureURL;
+            sdk.SignatureURL = server.Url + "/missing";
+            Assert.False(sdk.uploadLargeFile(single, singleKey, 5, ref err));
+            sdk.SignatureURL = signatureUrl;
+            Assert.True(sdk.uploadLargeFile(single, singleKey, 5, ref err));
+            Assert.Equal(expected.Take(5 * MB), File.ReadAllBytes(server.Object(singleKey)));
         }
 
         [Fact]
