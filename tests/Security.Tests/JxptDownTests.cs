@@ -12,7 +12,7 @@ namespace Security.Tests
     /// <summary>像启动它的程序那样运行 JxptDown.exe：任务作参数或 UDP 9066，读取标准输出。</summary>
     public class JxptDownTests : IClassFixture<StandInServer>
     {
-        static readonly string exe = Paths.Output(Path.Combine("004_JxptDown", "src"), "JxptDown.exe");
+        static readonly string exe = Paths.Output(Path.Combine("JxptDown", "src"), "JxptDown.exe");
         readonly StandInServer server;
         readonly string folder = Paths.NewFolder();
 

@@ -8,7 +8,7 @@ namespace Security.Tests
 {
     public class Word2SwfTests
     {
-        static readonly string exe = Paths.Output(Path.Combine("001_Word2Swf", "src"), "Word2Swf.exe");
+        static readonly string exe = Paths.Output(Path.Combine("Word2Swf", "src"), "Word2Swf.exe");
         readonly string folder = Paths.NewFolder();
 
         /// <summary>一个含 pageBreaks 个显式分页符的 .docx</summary>
