@@ -50,10 +50,10 @@ namespace Word2Swf
         {
             try
             {
-                var doc1 = new Aspose.Words.Document(strSourceFile);
+                var doc = new Aspose.Words.Document(strSourceFile);
                 // PageCount lays out the whole document; each pass saves a single page to its own
                 // file.
-                for (int i = 0; i < doc1.PageCount; i++)
+                for (int i = 0; i < doc.PageCount; i++)
                 {
                     Console.WriteLine("正在转换第" + (i + 1) + "页...");
                     // No check that the folder exists; a missing folder makes Save throw and the
@@ -67,7 +67,7 @@ namespace Word2Swf
                     saveOptions.PageIndex = i;
                     saveOptions.PageCount = 1;
                     saveOptions.ViewerIncluded = false;
-                    doc1.Save(swfFile, saveOptions);
+                    doc.Save(swfFile, saveOptions);
 
                 }
                 Console.WriteLine("恭喜：" + "转换工作成功完成。");
