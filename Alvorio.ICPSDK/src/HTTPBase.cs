@@ -117,8 +117,6 @@ namespace Alvorio.ICPSDK
 
             var builder = new UriBuilder(url);
 
-            string querystring = string.Empty;
-
             var paramString = "";
             var isBinaryData = false;
             foreach (var p in parameters)
@@ -132,12 +130,12 @@ namespace Alvorio.ICPSDK
             switch (method)
             {
                 case RequestMethod.Get:
-                    paramString = Utils.BuildQueryString(parameters); ;
+                    paramString = Utils.BuildQueryString(parameters);
                     break;
                 case RequestMethod.Post:
                     if (!isBinaryData)
                     {
-                        paramString = Utils.BuildQueryString(parameters); ;
+                        paramString = Utils.BuildQueryString(parameters);
                     }
                     break;
             }
@@ -198,14 +196,7 @@ namespace Alvorio.ICPSDK
             {
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    try
-                    {
-                        result = reader.ReadToEnd();
-                    }
-                    catch
-                    {
-                        throw;
-                    }
+                    result = reader.ReadToEnd();
                     reader.Close();
                 }
                 response.Close();

@@ -95,7 +95,7 @@ namespace Alvorio.ICPSDK
             string access_token = null;
             string expires_in = null;
             string scope = null;
-            string refresh_token = null; ;
+            string refresh_token = null;
             foreach (string param in callbackParams)
             {
                 string[] items = param.Split(new char[] { '=' });

@@ -12,7 +12,7 @@ namespace Alvorio.ICPSDK
         private long user_id;
         public Request(String sign_request,String  secret)  {
             String[] arr = sign_request.Split(new char[] { '.' }, 2);
-            String encodedSign=Utils.BASE64Decode(arr[0]);
+            String decodedSign=Utils.BASE64Decode(arr[0]);
             Dictionary<string,object> jsonObject = (Dictionary<string,object>)(JSON.Instance.ToObject(Utils.BASE64Decode(arr[1])));
             string algorithm = (string)jsonObject["algorithm"];
             if (!algorithm.Equals("HMAC-SHA256")) {
@@ -25,7 +25,7 @@ namespace Alvorio.ICPSDK
                     user_id = Convert.ToInt64(jsonObject["user_id"]);
                 }
             }else{
-                System.Console.WriteLine("received:" + encodedSign);
+                System.Console.WriteLine("received:" + decodedSign);
                 System.Console.WriteLine("computed: signature mismatch");
             }
         }

@@ -45,10 +45,7 @@ namespace Alvorio.ICPSDK
 
             byte[] sig = mac.ComputeHash(Encoding.ASCII.GetBytes(tocode));
 
-            string encryped = Util.Base64URLSafe.Encode(sig).TrimEnd('=');
-
-
-            return encryped;
+            return Util.Base64URLSafe.Encode(sig).TrimEnd('=');
         }
 
         /// <summary>

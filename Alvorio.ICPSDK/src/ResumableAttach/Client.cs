@@ -19,7 +19,7 @@ namespace Alvorio.ICPSDK.ResumableAttach
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        public Alvorio.ICPSDK.Attach.FileResult Call(string url, string FileGuid)
+        public FileResult Call(string url, string FileGuid)
         {
             try
             {
@@ -36,7 +36,7 @@ namespace Alvorio.ICPSDK.ResumableAttach
             catch (Exception ex)
             {
                 System.Console.WriteLine(ex.ToString());
-                return new Alvorio.ICPSDK.Attach.FileResult(FileResultCode.ServerError, ex.Message);
+                return new FileResult(FileResultCode.ServerError, ex.Message);
             }
         }
 
@@ -48,7 +48,7 @@ namespace Alvorio.ICPSDK.ResumableAttach
         /// <param name="body"></param>
         /// <param name="length"></param>
         /// <returns></returns>
-        public Alvorio.ICPSDK.Attach.FileResult CallWithBinary(string url, string contentType, byte[] body, long length, string FileGuid, string Token)
+        public FileResult CallWithBinary(string url, string contentType, byte[] body, long length, string FileGuid, string Token)
         {
             try
             {
@@ -67,17 +67,16 @@ namespace Alvorio.ICPSDK.ResumableAttach
             }
             catch (Exception ex)
             {
-                return new Alvorio.ICPSDK.Attach.FileResult(FileResultCode.ServerError, ex.Message);
+                return new FileResult(FileResultCode.ServerError, ex.Message);
             }
         }
 
-        public static Alvorio.ICPSDK.Attach.FileResult HandleResult(HttpWebResponse response)
+        public static FileResult HandleResult(HttpWebResponse response)
         {
-            HttpStatusCode statusCode = response.StatusCode;
             using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream()))
             {
                 String content = reader.ReadToEnd();
-                return new Alvorio.ICPSDK.Attach.FileResult(FileResultCode.OK, content);
+                return new FileResult(FileResultCode.OK, content);
             }
         }
     }
