@@ -158,7 +158,7 @@ namespace FlexAliyun.Utils
             System.Net.HttpWebRequest web = (HttpWebRequest)HttpWebRequest.Create(url);
             InfoLog.Write("当前正在上传的url: " + url);
             Stream readStream = null;
-            int BytesRead = 0;
+            int bufferSize = 0;
             byte[] readBytes;
             long readCount;
             long totalRead;
@@ -172,12 +172,12 @@ namespace FlexAliyun.Utils
                 web.ContentType = contentType;
                 web.Headers.Add("Authorization:OSS " + OSSAccessKeyId + ":" + signature);
                 readStream = web.GetRequestStream();
-                BytesRead = 1048576; // Byte = 1M,1024KB
-                readBytes = new byte[BytesRead];
+                bufferSize = 1048576; // Byte = 1M,1024KB
+                readBytes = new byte[bufferSize];
                 totalRead = 0;
                 do
                 {
-                    readCount = fs.Read(readBytes, 0, BytesRead);
+                    readCount = fs.Read(readBytes, 0, bufferSize);
                     readStream.Write(readBytes, 0, (int)readCount);
                     totalRead += readCount;
                 }
@@ -313,9 +313,7 @@ namespace FlexAliyun.Utils
                     return false;
                 }
                 long partSize = 5 * 1024 * 1024;
-                double j = Convert.ToDouble(length);
-                double k = Convert.ToDouble(partSize);
-                int partCount = Convert.ToInt32(Math.Ceiling(j / k));
+                int partCount = Convert.ToInt32(Math.Ceiling(Convert.ToDouble(length) / partSize));
                 string ETag = "";
                 InfoLog.Write(DateTime.Now.ToString() + " uploadId = \"" + uploadID + "\" fileSize = \"" + length.ToString() + "\"", false);
                 InfoLog.Write(DateTime.Now.ToString() + " 文件被分解为 " + partCount.ToString() + " 块，每块5M。", false);
@@ -351,11 +349,11 @@ namespace FlexAliyun.Utils
                     }
                     InfoLog.Write("第" + (i + 1).ToString() + "块传输完成！", false);
                     XmlNode partinfo = xmluploads.CreateElement("Part");
-                    XmlNode partioNre = xmluploads.CreateElement("PartNumber");
-                    partioNre.InnerText = (i + 1).ToString();
+                    XmlNode partNumber = xmluploads.CreateElement("PartNumber");
+                    partNumber.InnerText = (i + 1).ToString();
                     XmlNode etag = xmluploads.CreateElement("ETag");
                     etag.InnerText = ETag;
-                    partinfo.AppendChild(partioNre);
+                    partinfo.AppendChild(partNumber);
                     partinfo.AppendChild(etag);
                     rootuploads.AppendChild(partinfo);
                     xmluploads.Save(Path.GetTempPath() + "\\" + uploadID + ".xml");
@@ -394,13 +392,10 @@ namespace FlexAliyun.Utils
         public string get_uploadID(string targetObject, ref string errMsg)
         {
             string retUploadID = "";
-            string uploads = "uploads";
-            string uri = string.Format("http://{0}.{1}/{2}?{3}", _bucketName, _host, targetObject, uploads);
+            string uri = string.Format("http://{0}.{1}/{2}?uploads", _bucketName, _host, targetObject);
             System.Net.ServicePointManager.DefaultConnectionLimit = 50;
             GC.Collect();
             System.Net.HttpWebRequest web = (HttpWebRequest)HttpWebRequest.Create(uri);
-            DateTime n = DateTime.Now;
-            String time = n.ToString();
             web.KeepAlive = false;
             web.Method = "POST";
             web.ContentType = contentType;
@@ -464,8 +459,6 @@ namespace FlexAliyun.Utils
             System.Net.ServicePointManager.DefaultConnectionLimit = 50;
             GC.Collect();
             System.Net.HttpWebRequest web = (HttpWebRequest)HttpWebRequest.Create(uri);
-            DateTime n = DateTime.Now;
-            String time = n.ToString();
             web.KeepAlive = false;
             web.Method = "PUT";
             web.ContentType = contentType;
@@ -475,19 +468,19 @@ namespace FlexAliyun.Utils
             
             Stream readStream = web.GetRequestStream();
             FileStream fs = new FileStream(localFile, FileMode.Open, FileAccess.Read);
-            int BytesRead = 1048576; //Byte = 1M,1024KB
-            byte[] readBytes = new byte[BytesRead];
+            int bufferSize = 1048576; //Byte = 1M,1024KB
+            byte[] readBytes = new byte[bufferSize];
             fs.Position = startPos;
             long readCount = 0;
             long total = 0;
             while (true)
             {
-                readCount = fs.Read(readBytes, 0, BytesRead);
+                readCount = fs.Read(readBytes, 0, bufferSize);
                 if (fs.Position > endPos)
                 {
                     if (fs.Position > endPos + 1)
                     {
-                        readCount = endPos - (fs.Position - BytesRead);
+                        readCount = endPos - (fs.Position - bufferSize);
                     }
                     readStream.Write(readBytes, 0, (int)readCount);
                     total += readCount;
@@ -525,8 +518,7 @@ namespace FlexAliyun.Utils
         //分段上传 - 分段合并
         public string completeUpload(string targetObject, string uploadID, long fSize, string uploadXml, ref string errMsg)
         {
-            string uargTemp = "";
-            string head = string.Format("POST\n{0}\n{1}\n", uargTemp, contentType);
+            string head = string.Format("POST\n{0}\n{1}\n", "", contentType);
             string foot = string.Format("\n/{0}/{1}?uploadId={2}", _bucketName, targetObject, uploadID);
             string timeSignature = "";
             string signature = string.Empty;
@@ -543,8 +535,6 @@ namespace FlexAliyun.Utils
             web.Timeout = 30000;
             web.UserAgent = "User-Agent: Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)";
             web.Accept = "*/*";
-            DateTime n = DateTime.Now;
-            String time = n.ToString();
             web.KeepAlive = false;
             web.Date = DateTime.Parse(timeSignature);
             web.Method = "POST";
@@ -578,9 +568,9 @@ namespace FlexAliyun.Utils
             Stream receiveStream = res.GetResponseStream();
             string ret = get_httpResult(receiveStream);
             res.Close();
-            XmlDocument doc2 = new XmlDocument();
-            doc2.LoadXml(ret);
-            XmlNodeList CopyParts = doc2.SelectNodes("//CopyPartResult");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(ret);
+            XmlNodeList CopyParts = doc.SelectNodes("//CopyPartResult");
             string ET = "";
             if (CopyParts.Count > 0)
             {
@@ -599,14 +589,14 @@ namespace FlexAliyun.Utils
         private string getTextFromXml(string xmlStr, string nodePath)
         {
             String ret = "";
-            XmlDocument doc2 = new XmlDocument();
-            doc2.LoadXml(xmlStr);
-            XmlNodeList childs = doc2.SelectNodes(nodePath);
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xmlStr);
+            XmlNodeList childs = doc.SelectNodes(nodePath);
 
             if (childs.Count > 0)
             {
-                XmlNode client = childs[0];
-                 ret = client.InnerText;
+                XmlNode node = childs[0];
+                 ret = node.InnerText;
             }
             else
             {
@@ -635,7 +625,6 @@ namespace FlexAliyun.Utils
         public int get_OSSInfo(ref string errMsg, int nType)
         {
             int ret = 0;
-            string mparams = Guid.NewGuid().ToString("N");
             System.Net.HttpWebRequest web = null;
             System.Net.HttpWebResponse res = null;
             Stream receiveStream = null;
@@ -700,7 +689,6 @@ namespace FlexAliyun.Utils
         //以下根据该要求来获得签名
         private string get_assign(string policy_head, string policy_foot, ref string signatureTime, bool isUtf8 = false)
         {
-            string mparams = Guid.NewGuid().ToString("N");
             System.Net.HttpWebRequest web = null;
             System.Net.HttpWebResponse res = null;
             Stream sendStream = null;
@@ -746,7 +734,6 @@ namespace FlexAliyun.Utils
 
         private int get_assign(string policy_head, string policy_foot, ref string signature, ref string signatureTime, ref string errMsg, bool isUtf8 = false)
         {
-            string mparams = Guid.NewGuid().ToString("N");
             System.Net.HttpWebRequest web = null;
             System.Net.HttpWebResponse res = null;
             Stream sendStream = null;
@@ -792,9 +779,9 @@ namespace FlexAliyun.Utils
                     }
                     operwebret = streamReader.ReadToEnd();
                     InfoLog.Write("本次签名字符串长度为:" + operwebret.Length);
-                    FlexAliyun.Signatures.SignatureInfo fi = null;
-                    object outfi = null;
-                    if (SerializeUtils.Serialize(operwebret, typeof(FlexAliyun.Signatures.SignatureInfo), ref outfi, ref errMsg) != 0)
+                    FlexAliyun.Signatures.SignatureInfo signatureInfo = null;
+                    object signatureObject = null;
+                    if (SerializeUtils.Deserialize(operwebret, typeof(FlexAliyun.Signatures.SignatureInfo), ref signatureObject, ref errMsg) != 0)
                     {
                         errMsg = "将签名信息序列时出错！";
                         ret = 5;
@@ -802,20 +789,20 @@ namespace FlexAliyun.Utils
                     else
                     {
                         InfoLog.Write("签名信息序列成功！");
-                        fi = (FlexAliyun.Signatures.SignatureInfo)outfi;
+                        signatureInfo = (FlexAliyun.Signatures.SignatureInfo)signatureObject;
                         //查看成功标签。
-                        if (fi.Success == true)
+                        if (signatureInfo.Success == true)
                         {
                             try
                             {
-                                if (!Int64.TryParse(fi.TimeLimit, out this.SignatureLastTime))
+                                if (!Int64.TryParse(signatureInfo.TimeLimit, out this.SignatureLastTime))
                                 {
                                     SignatureLastTime = 0;
                                 }
                             }
                             catch (Exception ex)
                             { }
-                            signature = fi.SignatureContent;
+                            signature = signatureInfo.SignatureContent;
                             signatureTime = string.Format("{0:R}", this.TimeSignature);
                         }
                         else
@@ -866,10 +853,10 @@ namespace FlexAliyun.Utils
             byte[] bytePolicy;
             if (!isUtf8)
             {
-                // base64ARB 转utf-8
-                Encoding codeGB2312 = Encoding.GetEncoding("ASCII");
+                // ASCII 转utf-8
+                Encoding codeAscii = Encoding.GetEncoding("ASCII");
                 Encoding codeUtf8 = Encoding.GetEncoding("UTF-8");
-                bytePolicy = Encoding.Convert(codeGB2312, codeUtf8, Encoding.Default.GetBytes(policy));
+                bytePolicy = Encoding.Convert(codeAscii, codeUtf8, Encoding.Default.GetBytes(policy));
                 Encoding.Default.GetString(bytePolicy);
             }
             else
@@ -895,7 +882,6 @@ namespace FlexAliyun.Utils
                 return 1;
             }
             int ret = 0;
-            string mparams = string.Empty;
             System.Net.HttpWebRequest web = null;
             System.Net.HttpWebResponse res = null;
             Stream sendStream = null;
@@ -903,7 +889,7 @@ namespace FlexAliyun.Utils
             GZipStream gzipStream = null;
             StreamReader streamReader = null;
             string operwebret = string.Empty;
-            byte[] bytes = null; byte[] gzipBytes = null;
+            byte[] bytes = null; byte[] postData = null;
             try
             {
                 InfoLog.Write("本次要签名字符串为:" + signatureContent);
@@ -922,26 +908,25 @@ namespace FlexAliyun.Utils
                 }
                 web.Headers.Add("Cookie", this.CookieInfo);
                 bytes = System.Text.Encoding.UTF8.GetBytes(signatureContent);
-                bytes = System.Text.Encoding.UTF8.GetBytes(signatureContent);
                 if (useGzip)
                 {
                     string strJsonBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(signatureContent));
-                    gzipBytes = ZipUtils.GZipCompressString2("sign_json=" + strJsonBase64);
+                    postData = ZipUtils.GZipCompressString("sign_json=" + strJsonBase64);
                     InfoLog.Write(string.Format("<{0}>", "sign_json=" + strJsonBase64));
                 }
                 else if (useBase64)
                 {
-                    gzipBytes = Encoding.UTF8.GetBytes(
+                    postData = Encoding.UTF8.GetBytes(
                         string.Format("sign_json={0}", Convert.ToBase64String(bytes))
                         );
                 }
                 else
                 {
-                    gzipBytes = bytes;
+                    postData = bytes;
                 }
-                web.ContentLength = gzipBytes.Length;
+                web.ContentLength = postData.Length;
                 sendStream = web.GetRequestStream();
-                sendStream.Write(gzipBytes, 0, gzipBytes.Length);
+                sendStream.Write(postData, 0, postData.Length);
                 sendStream.Close();
                 res = web.GetResponse() as HttpWebResponse;
                 receiveStream = res.GetResponseStream();

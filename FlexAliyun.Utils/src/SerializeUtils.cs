@@ -10,7 +10,7 @@ namespace FlexAliyun.Utils
         /// 把 XML 反序列化为指定类型的对象
         /// </summary>
         /// <returns>0：成功；1：失败，errMsg 为原因</returns>
-        public static int Serialize(string xml, Type type, ref object obj, ref string errMsg)
+        public static int Deserialize(string xml, Type type, ref object obj, ref string errMsg)
         {
             try
             {

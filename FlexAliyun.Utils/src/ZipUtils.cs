@@ -9,7 +9,7 @@ namespace FlexAliyun.Utils
         /// <summary>
         /// 字符串的 UTF-8 字节经 gzip 压缩
         /// </summary>
-        public static byte[] GZipCompressString2(string text)
+        public static byte[] GZipCompressString(string text)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(text);
             MemoryStream ms = new MemoryStream();
