@@ -41,11 +41,11 @@ namespace JxptDown
         {
             try
             {
-                IPEndPoint localIpep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 9066);
+                IPEndPoint remoteIpep = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 9066);
                 while (true)
                 {
                     //接收数据位置
-                    byte[] strb = uc.Receive(ref localIpep);
+                    byte[] strb = uc.Receive(ref remoteIpep);
                     string str = Encoding.UTF8.GetString(strb);
                     if (!string.IsNullOrEmpty(str))
                     {
@@ -176,7 +176,6 @@ namespace JxptDown
             }
             //错误信息
             string err = string.Empty;
-            FileStream fs = null;
             //解压是否成功
             string message = string.Empty;
             try
@@ -194,10 +193,6 @@ namespace JxptDown
             }
             finally
             {
-                if (fs != null)
-                {
-                    fs.Close();
-                }
                 if (!string.IsNullOrEmpty(err))
                 {
                     InfoLog.Write(err, true);
@@ -312,7 +307,7 @@ namespace JxptDown
                                     using (FileStream streamWriter = File.Create(entryPath))
                                     {
                                         int size = 2048;
-                                        byte[] data = new byte[2048];
+                                        byte[] data = new byte[size];
                                         while (!ExitUnzipThread)
                                         {
                                             size = s.Read(data, 0, data.Length - 1);
@@ -388,7 +383,7 @@ namespace JxptDown
                 {
                     item.ProxyInfo = args[7];
                 }
-                Utils.InfoLog.Write("当前添加一个任务", false);
+                InfoLog.Write("当前添加一个任务", false);
                 ItemChange(ref item);
             }
             catch (Exception err)
@@ -429,7 +424,7 @@ namespace JxptDown
                 task.state = newState;
                 if (args.Length == 8)
                     task.ProxyInfo = args[7];
-                Utils.InfoLog.Write("当前添加一个任务", false);
+                InfoLog.Write("当前添加一个任务", false);
                 ItemChange(ref task);
             }
             catch (Exception err)
@@ -728,14 +723,14 @@ namespace JxptDown
                                 inputList[i].fileendw[k] = stepsize * k + inputList[i].filesizew[k];
                             }
                             bool stflag = false;
-                            bool exits = false;
+                            bool exists = false;
                             bool FileSuccess = true;
                             FileStream stream = null;
 
                             //判断文件是否存在,不存在就创建,存在就以读写模式打开
                             if (File.Exists(inputList[i].fileList[j].filepath))
                             {
-                                exits = true;
+                                exists = true;
                             }
                             else
                             {
@@ -749,7 +744,7 @@ namespace JxptDown
                             {
                                 try
                                 {
-                                    if (!exits)
+                                    if (!exists)
                                         stream = new FileStream(inputList[i].fileList[j].filepath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
                                     else
                                     {
@@ -818,8 +813,8 @@ namespace JxptDown
                             hinfo.index = i;
                             hinfo.HBStream = stream;
                             inputList[i].fileList[j].HBStream = stream;
-                            Thread m_thread2 = new Thread(hbfile);
-                            m_thread2.Start(hinfo);
+                            Thread m_hbthread = new Thread(hbfile);
+                            m_hbthread.Start(hinfo);
                             //wait current input signal if it is last file
                             if (j == inputList[i].fileList.Count - 1)
                             {
@@ -945,7 +940,7 @@ namespace JxptDown
             }
             catch (Exception err)
             {
-                Utils.InfoLog.Write("Timer:" + err.ToString(), false);
+                InfoLog.Write("Timer:" + err.ToString(), false);
             }
         }
 
